@@ -1,0 +1,9 @@
+namespace JalveRix
+{
+    public enum Flavor
+    {
+        Property,
+        Goods,
+        None,
+    }
+}
