@@ -24,7 +24,7 @@ namespace CYTEREX.Data
                 for (int checkTry = 0; checkTry < i + 1; checkTry++)
                 {
                     for(int j = 0; j < i; j++)
-                        if (columnNames[j] == newName)
+                        if (columnNames[j] == name)
                         {
                             nameCollides = false;
                             break;

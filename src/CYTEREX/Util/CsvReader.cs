@@ -90,6 +90,7 @@ namespace CYTEREX.Util
 					{
 						c = (char) peek;
 						canBeSeparator = false;
+						reader.Read();
 					}
 				}
 				

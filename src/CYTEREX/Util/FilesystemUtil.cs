@@ -12,7 +12,7 @@ namespace CYTEREX.Util
 		[DllImport("kernel32", SetLastError = true)]
 		static extern bool FlushFileBuffers(IntPtr handle);
 
-		public static bool HardwareFlush(FileStream stream)
+		public static bool HardwareFlush(this FileStream stream)
 		{
 			stream.Flush();
 			try
