@@ -20,11 +20,13 @@ namespace CYTEREX.Tests
 		[Fact]
 		public void KeepsAnEscapedSeparatorOrQuoteInsideItsCell()
 		{
-			var csv = CsvData.Load(FilePath("data.csv", "a;b;c\r\n1;a\\;x;b\r\n2;q\\\"r;s\r\n"));
+			var csv = CsvData.Load(FilePath("data.csv", "a;b;c\r\n1;a\\;x;b\r\n2;q\\\"r;s\r\n3;\"x\\\"y\";\\\"z\\\"\r\n"));
 
 			Assert.Equal(';', csv.Separator);
 			Assert.Equal(new[] {"1", "a;x", "b"}, csv.ColumnData[0]);
 			Assert.Equal(new[] {"2", "q\"r", "s"}, csv.ColumnData[1]);
+			Assert.Equal(new[] {"3", "x\"y", "\"z\""}, csv.ColumnData[2]);
+			Assert.False(csv.AmbiguousLoad);
 		}
 
 		[Fact]

@@ -99,12 +99,14 @@ namespace CYTEREX.Tests
 		[Fact]
 		public void DifferentDescriptionsOfOneAssetKeepTheLongerAndAreReported()
 		{
-			var data = WithCsv(Flavor.Goods, GoodsHeader + "111,Mléko,1,S1,Sklad\r\n111,Mléko polotučné,1,S2,Sklad\r\n222,Chléb,1,S1,Sklad\r\n222, chléb ,1,S2,Sklad\r\n");
+			var data = WithCsv(Flavor.Goods, GoodsHeader + "111,Mléko,1,S1,Sklad\r\n111,Mléko polotučné,1,S2,Sklad\r\n222,Chléb,1,S1,Sklad\r\n222, chléb ,1,S2,Sklad\r\n\" 333 \",Rohlík,1,S1,Sklad\r\n");
 
 			var json = Configure(data, Flavor.Goods, out var result);
 
 			Assert.Equal(new[] {"111"}, result.AssetIdsWithMultipleDescriptions);
 			Assert.Equal("Mléko polotučné", (string) json["providedAssetDescriptions"]["111"]);
+			Assert.Equal("333", (string) json["providedData"].Last[0]);
+			Assert.Equal("Rohlík", (string) json["providedAssetDescriptions"]["333"]);
 		}
 
 		[Fact]

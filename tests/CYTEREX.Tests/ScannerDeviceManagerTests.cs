@@ -81,7 +81,8 @@ namespace CYTEREX.Tests
 		[Fact]
 		public async Task UploadsAndDeletesConfiguration()
 		{
-			var configuration = Path.Combine(Scanner("SCN2"), "goodsConfiguration.json");
+			var dataDir = Scanner("SCN2");
+			var configuration = Path.Combine(dataDir, "goodsConfiguration.json");
 			File.WriteAllText(configuration, "{\"old\": \"a longer configuration than the new one\"}");
 			WaitForReport(i => i != null);
 
@@ -91,6 +92,9 @@ namespace CYTEREX.Tests
 
 			Assert.Equal(DeviceOperationResult.Success, await manager.DeleteConfiguration(Flavor.Goods));
 			Assert.False(File.Exists(configuration));
+
+			Directory.CreateDirectory(Path.Combine(dataDir, "propertyConfiguration.json"));
+			Assert.Equal(DeviceOperationResult.Error, await manager.UploadConfiguration(Flavor.Property, new MemoryStream(bytes)));
 		}
 
 		[Fact]

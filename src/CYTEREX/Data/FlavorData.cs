@@ -128,7 +128,7 @@ namespace CYTEREX.Data
             var dict = new Dictionary<string, string>();
             foreach (var row in data)
             {
-                var key = row[keyIndex];
+                var key = row[keyIndex].Trim();
                 var value = row[valueIndex].Trim();
                 if (dict.TryGetValue(key, out string existing))
                 {

@@ -95,7 +95,6 @@ namespace CYTEREX.Data
                             data_.Goods.InEnabledColumns.Add(n);
                         data_.Goods.OutEnabledColumns.Add(n);
                     }
-                    data_.Goods.OutEnabledColumns.Add(n);
                     data_.Goods.InColumnMappings[n] = n.ToString();
                 }
             }

@@ -474,7 +474,8 @@ namespace CYTEREX.Device
         {
             return DoDeviceOperation(device =>
             {
-                Device_WriteFile(device.Device, device.ConfigPath[(int)flavor], data);
+                if (!Device_WriteFile(device.Device, device.ConfigPath[(int)flavor], data))
+                    return DeviceOperationResult.Error;
                 return DeviceOperationResult.Success;
             });
         }

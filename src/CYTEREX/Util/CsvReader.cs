@@ -113,7 +113,7 @@ namespace CYTEREX.Util
 							return true;
 						}
 
-						if (c == '"')
+						if (c == '"' && canBeSeparator)
 							state = State.Quoted;
 						else if (char.IsWhiteSpace(c))
 						{
@@ -151,7 +151,7 @@ namespace CYTEREX.Util
 							HasAmbiguousCells = true;
 							return false;
 						}
-						if (c == '"')
+						if (c == '"' && canBeSeparator)
 							state = State.QuotePossiblyLast;
 						else
 						{
