@@ -20,21 +20,21 @@ namespace CYTEREX.Data
                 var name = newName;
                 int index = 0;
 
-                bool nameCollides = true;
+                bool nameIsFree = true;
                 for (int checkTry = 0; checkTry < i + 1; checkTry++)
                 {
                     for(int j = 0; j < i; j++)
                         if (columnNames[j] == name)
                         {
-                            nameCollides = false;
+                            nameIsFree = false;
                             break;
                         }
 
-                    if (!nameCollides)
+                    if (!nameIsFree)
                     {
                         index++;
                         name = newName + "_" + index;
-                        nameCollides = true;
+                        nameIsFree = true;
                         continue;
                     }
 

@@ -152,9 +152,9 @@ namespace CYTEREX.Data
         
         private static List<string[]> PrepareProvidedData(List<(Column, int)> mapping, List<string[]> rows, Flavor flavor, CreateConfigurationResult result)
         {
-            int iIndex = mapping.IndexFitting(pair =>
+            int assetIdIndex = mapping.IndexFitting(pair =>
                 object.Equals(pair.Item1, Column.AssetID));
-            int lIndex = flavor == Flavor.Property ? -1 : 
+            int locationIdIndex = flavor == Flavor.Property ? -1 : 
                 mapping.IndexFitting(pair => object.Equals(pair.Item1, Column.LocationID));
             int quantityIndex = mapping.IndexFitting(pair =>
                 object.Equals(pair.Item1, Column.Quantity));
@@ -222,8 +222,8 @@ namespace CYTEREX.Data
                     outLine[i++] = value;
                 }
 
-                var assetId = iIndex >= 0 ? outLine[iIndex] : "";
-                var locationId = lIndex >= 0 ? outLine[lIndex] : "";
+                var assetId = assetIdIndex >= 0 ? outLine[assetIdIndex] : "";
+                var locationId = locationIdIndex >= 0 ? outLine[locationIdIndex] : "";
                 var key = (assetId, locationId);
                 if (keyIndices.TryGetValue(key, out int existingIndex))
                 {

@@ -74,33 +74,33 @@ namespace CYTEREX.Data
 
             // Default data initialization
 
-            var data_ = new ManagerData();
-            foreach (var n in Column.Columns)
+            var defaultData = new ManagerData();
+            foreach (var column in Column.Columns)
             {
-                if (n.Has(ColumnFlag.EnableProperty))
+                if (column.Has(ColumnFlag.EnableProperty))
                 {
-                    if (!n.Has(ColumnFlag.DisabledByDefault))
+                    if (!column.Has(ColumnFlag.DisabledByDefault))
                     {
-                        if (!n.Has(ColumnFlag.NeverInInput))
-                            data_.Property.InEnabledColumns.Add(n);
-                        data_.Property.OutEnabledColumns.Add(n);
+                        if (!column.Has(ColumnFlag.NeverInInput))
+                            defaultData.Property.InEnabledColumns.Add(column);
+                        defaultData.Property.OutEnabledColumns.Add(column);
                     }
-                    data_.Property.InColumnMappings[n] = n.ToString();
+                    defaultData.Property.InColumnMappings[column] = column.ToString();
                 }
-                if (n.Has(ColumnFlag.EnableGoods))
+                if (column.Has(ColumnFlag.EnableGoods))
                 {
-                    if (!n.Has(ColumnFlag.DisabledByDefault))
+                    if (!column.Has(ColumnFlag.DisabledByDefault))
                     {
-                        if (!n.Has(ColumnFlag.NeverInInput))
-                            data_.Goods.InEnabledColumns.Add(n);
-                        data_.Goods.OutEnabledColumns.Add(n);
+                        if (!column.Has(ColumnFlag.NeverInInput))
+                            defaultData.Goods.InEnabledColumns.Add(column);
+                        defaultData.Goods.OutEnabledColumns.Add(column);
                     }
-                    data_.Goods.InColumnMappings[n] = n.ToString();
+                    defaultData.Goods.InColumnMappings[column] = column.ToString();
                 }
             }
 
             Log.Info("Default ManagerData created");
-            return data_;
+            return defaultData;
         }
 
         #endregion

@@ -43,8 +43,8 @@ namespace CYTEREX.Util
 				}
 			}
 
-			var chunkyBoi = Math.Min(remaining, count);
-			for (var i = 0; i < chunkyBoi; i++)
+			var chunkLength = Math.Min(remaining, count);
+			for (var i = 0; i < chunkLength; i++)
 			{
 				var expected = templateBuffer[templateBufferOffset + i];
 				var actual = writeBuffer[offset + i];
@@ -55,8 +55,8 @@ namespace CYTEREX.Util
 				}
 			}
 
-			templateBufferOffset += chunkyBoi;
-			return chunkyBoi;
+			templateBufferOffset += chunkLength;
+			return chunkLength;
 		}
 
 		public override void Write(byte[] writeBuffer, int offset, int count)
