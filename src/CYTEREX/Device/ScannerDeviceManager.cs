@@ -277,8 +277,7 @@ namespace CYTEREX.Device
                     subtitle = model + " - " + manufacturer;
                 }
 
-                var result = new ScannerDevice(title, subtitle, device, dataDir, deviceId);
-                return result;
+                return new ScannerDevice(title, subtitle, device, dataDir, deviceId);
             }
             if (!wasConnected)
                 device.Disconnect();

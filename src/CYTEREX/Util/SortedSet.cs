@@ -81,16 +81,13 @@ namespace CYTEREX.Util
 		
 		public void Add(E item)
 		{
-			var indexFor = IndexFor(item, out var ix);
-			if (indexFor) return;
-			
-			{
-				var backing = EnsureCapacity(1);
-				Array.Copy(backing, ix, backing, ix + 1, this.Count - ix);
-				backing[ix] = item;
-				Count++;
-				modificationCount++;
-			}
+			if (IndexFor(item, out var ix)) return;
+
+			var backing = EnsureCapacity(1);
+			Array.Copy(backing, ix, backing, ix + 1, this.Count - ix);
+			backing[ix] = item;
+			Count++;
+			modificationCount++;
 		}
 
 		public void Clear()
